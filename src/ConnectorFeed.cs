@@ -10,7 +10,7 @@ using System.Text.RegularExpressions;
 using System.Web.Script.Serialization;
 
 internal sealed class ConnectorFeed {
-	internal const string Origin = "https://updates.example/";
+	internal static readonly string Origin = Environment.GetEnvironmentVariable("STY_UPDATE_ORIGIN") ?? "https://updates.example/";
 	private const string Launcher = "启动连接器.exe";
 	private readonly string cache = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "ArtWorkbenchConnector", "releases");
 
@@ -85,7 +85,7 @@ internal sealed class ConnectorFeed {
 				Download(release, archive, status);
 				status("正在解压并安装 " + release.version);
 				ZipFile.ExtractToDirectory(archive, stage);
-				foreach (var required in new[] { Launcher, @"app\runtime\node\node.exe", @"app\scripts\connector\portable.cjs" }) if (!File.Exists(Path.Combine(stage, required))) throw new InvalidDataException("安装包缺少 " + required);
+				foreach (var required in new[] { Launcher, "app/runtime/node/node.exe", "app/scripts/connector/portable.cjs" }) if (!File.Exists(Path.Combine(stage, required))) throw new InvalidDataException("安装包缺少 " + required);
 				File.WriteAllText(Path.Combine(stage, "release.json"), payload);
 				// The rename makes the version visible to LatestInstalled all at once. It throws
 				// if that folder already exists.
