@@ -11,7 +11,8 @@ using Xunit;
 // Runs the built UpdateHost.exe under Mono against the stand-in site, with a cache of its own.
 public sealed class Host : IDisposable {
 	private static readonly string Bin = AppDomain.CurrentDomain.BaseDirectory;
-	private static readonly string Release = Bin.Replace(Path.Combine("tests", "bin"), Path.Combine("stubs", "Connector", "bin"));
+	private static readonly string Release = Stub("Connector");
+	private static readonly string UpdateSite = Path.Combine(Stub("UpdateSite"), "UpdateSite.exe");
 	private readonly string root = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"));
 	private readonly List<Process> started = new List<Process>();
 	private readonly List<int> connectors = new List<int>();
@@ -29,7 +30,8 @@ public sealed class Host : IDisposable {
 		for (var tries = 0; ; tries++) try { new TcpClient("127.0.0.1", port).Close(); break; } catch (SocketException) when (tries < 100) { Thread.Sleep(100); }
 	}
 
-	private static string UpdateSite => Path.Combine(Bin.Replace(Path.Combine("tests", "bin"), Path.Combine("stubs", "UpdateSite", "bin")), "UpdateSite.exe");
+	// A stand-in's build output, beside the tests' own in the same configuration.
+	private static string Stub(string project) => Bin.Replace(Path.Combine("tests", "bin"), Path.Combine("stubs", project, "bin"));
 
 	private Process Start(string exe, params string[] args) {
 		var info = new ProcessStartInfo("mono", string.Join(" ", new[] { exe }.Concat(args).Select(arg => "\"" + arg + "\""))) { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true };
