@@ -13,6 +13,7 @@ public sealed class Host : IDisposable {
 	private static readonly string Bin = AppDomain.CurrentDomain.BaseDirectory;
 	private static readonly string Release = Stub("Connector");
 	private static readonly string UpdateSite = Path.Combine(Stub("UpdateSite"), "UpdateSite.exe");
+	private static readonly string UpdateHost = Path.Combine(Bin, "UpdateHost.exe");
 	private readonly string root = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"));
 	private readonly List<Process> started = new List<Process>();
 	private readonly List<int> connectors = new List<int>();
@@ -43,12 +44,12 @@ public sealed class Host : IDisposable {
 		return process;
 	}
 
-	private Process Window() => Start(Path.Combine(Bin, "UpdateHost.exe"));
+	private Process Window() => Start(UpdateHost);
 
 	private void Publish(string version, string folder = null) => Assert.True(Start(UpdateSite, "publish", Site, version, folder ?? Release).WaitForExit(30000));
 
 	private (int code, string error) Prepare() {
-		var process = Start(Path.Combine(Bin, "UpdateHost.exe"), "--prepare");
+		var process = Start(UpdateHost, "--prepare");
 		var error = process.StandardError.ReadToEnd();
 		process.WaitForExit();
 		return (process.ExitCode, error);
